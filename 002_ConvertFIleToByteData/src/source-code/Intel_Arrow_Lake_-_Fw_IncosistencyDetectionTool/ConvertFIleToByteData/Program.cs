@@ -15,8 +15,9 @@ namespace ConvertFIleToByteData
         public static string HSD_UPLOAD_DIRECTORY_NAME = "HsdUpload";
         public static string HSD_HISTORY_DIRECTORY_NAME = "HsdHistory";
         public static string HSD_RESUBMIT_PATH = "Archive";
-        public static string IDDLOG_DIRECTORY_PATH = string.Format(@"{0}\LogFiles", IddRootPath);
+        public static string IDDLOG_DIRECTORY_PATH = Path.Combine(IddRootPath, "LogFiles");
         public static string COMPRESSION_DIRECTORY = "AttachedFilesDir";
+        public static string SYSSCOPE_DIRECTORY_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SystemScopeTool");
 
         public static void Main(string[] args)
         {
@@ -48,10 +49,10 @@ namespace ConvertFIleToByteData
             {
                 bool bIsIDDLogFound = false;
 
-                string[] fileRptDetailsHtml = System.IO.Directory.GetFiles(@"C:\ProgramData\SystemScopeTool", "*.html");
+                string[] fileRptDetailsHtml = System.IO.Directory.GetFiles(SYSSCOPE_DIRECTORY_PATH, "*.html");
 
                
-                string[] fileRptDetailsXml = System.IO.Directory.GetFiles(@"C:\ProgramData\SystemScopeTool", "*.xml");
+                string[] fileRptDetailsXml = System.IO.Directory.GetFiles(SYSSCOPE_DIRECTORY_PATH, "*.xml");
 
                 if (fileRptDetailsHtml.Length > 0)
                 {
@@ -59,7 +60,7 @@ namespace ConvertFIleToByteData
                     {
                         if (file.Contains("Sysscope.html"))
                         {
-                            FileInfo finfo = FileHelper.GetFile(@"C:\ProgramData\SystemScopeTool\Sysscope.html");
+                            FileInfo finfo = FileHelper.GetFile(Path.Combine(SYSSCOPE_DIRECTORY_PATH, "Sysscope.html"));
                             _attachedFilesDictionary.Add(finfo.Name, finfo.FullName);
                             bIsIDDLogFound = true;
                         }
@@ -71,7 +72,7 @@ namespace ConvertFIleToByteData
                         {
                             if (file.Contains("Sysscope.xml"))
                             {
-                                FileInfo finfo = FileHelper.GetFile(@"C:\ProgramData\SystemScopeTool\Sysscope.xml");
+                                FileInfo finfo = FileHelper.GetFile(Path.Combine(SYSSCOPE_DIRECTORY_PATH, "Sysscope.xml"));
                                 _attachedFilesDictionary.Add(finfo.Name, finfo.FullName);
                             }
                         }
@@ -83,7 +84,7 @@ namespace ConvertFIleToByteData
                     {
                         if (file.Contains("Sysscope.xml"))
                         {
-                            FileInfo finfo = FileHelper.GetFile(@"C:\ProgramData\SystemScopeTool\Sysscope.xml");
+                            FileInfo finfo = FileHelper.GetFile(Path.Combine(SYSSCOPE_DIRECTORY_PATH, "Sysscope.xml"));
                             _attachedFilesDictionary.Add(finfo.Name, finfo.FullName);
                         }
                     }
@@ -171,7 +172,7 @@ namespace ConvertFIleToByteData
                 foreach (var entry in _attachedFilesDictionary)
                 {
                     var file = new FileInfo(entry.Value);
-                    file.CopyTo(zipFolder + "\\" + entry.Key, true);
+                    file.CopyTo(Path.Combine(zipFolder, entry.Key), true);
                 }
 
                 if (!CompressAttachedFiles(zipFolder, zipFilename))
@@ -182,7 +183,7 @@ namespace ConvertFIleToByteData
                     }
                 }
 
-                File.Copy(zippedFileWithFullPath, HSDArchiveFolder + "\\" + Path.GetFileName(zippedFileWithFullPath), true);
+                File.Copy(zippedFileWithFullPath, Path.Combine(HSDArchiveFolder, Path.GetFileName(zippedFileWithFullPath)), true);
 
                 if (Directory.Exists(zipFolder))
                 {
@@ -190,7 +191,7 @@ namespace ConvertFIleToByteData
                 }
 
                 attachedFilesBinaryByte = File.ReadAllBytes(zippedFileWithFullPath);
-                File.WriteAllBytes(@"C:\ProgramData\SystemScopeTool\ByteData", attachedFilesBinaryByte);
+                File.WriteAllBytes(Path.Combine(SYSSCOPE_DIRECTORY_PATH, "ByteData"), attachedFilesBinaryByte);
             }
         }
 
