@@ -90,8 +90,6 @@ namespace LaunchSystemScopeTool
         {
             get
             {
-                int minor = Environment.OSVersion.Version.Minor;
-                int major = Environment.OSVersion.Version.Major;
                 if (6 == Environment.OSVersion.Version.Major && 2 == Environment.OSVersion.Version.Minor)
                 {
                     return true;
@@ -106,7 +104,7 @@ namespace LaunchSystemScopeTool
             get
             {
                 string adminName = "Administrator";
-                bool civEnabled = false;
+                bool filterAdministratorTokenEnabled = false;
                 bool uacEnabled = false;
                 if (Environment.UserName.CompareTo(adminName) != 0)
                 {
@@ -122,7 +120,7 @@ namespace LaunchSystemScopeTool
                 if (uiKeyValue.GetValue("FilterAdministratorToken") != null &&
                     string.Compare(uiKeyValue.GetValue("FilterAdministratorToken").ToString(), "1") == 0)
                 {
-                    civEnabled = true;
+                    filterAdministratorTokenEnabled = true;
                 }
 
                 if (uiKeyValue.GetValue("EnableLUA") != null &&
@@ -131,7 +129,7 @@ namespace LaunchSystemScopeTool
                     uacEnabled = true;
                 }
 
-                if (civEnabled)
+                if (filterAdministratorTokenEnabled)
                 {
                     if (uacEnabled)
                     {
@@ -143,7 +141,7 @@ namespace LaunchSystemScopeTool
             }
         }
 
-        private static bool IsUnsuppprtedBrowser
+        private static bool IsUnsupportedBrowser
         {
             get
             {
@@ -170,7 +168,7 @@ namespace LaunchSystemScopeTool
 
         private static void LaunchBrowser()
         {
-            if (IsOSWin10 && !IsLocalUserAccessEnabled && IsUnsuppprtedBrowser)
+            if (IsOSWin10 && !IsLocalUserAccessEnabled && IsUnsupportedBrowser)
             {
                 RegistryKey internetBrowserListKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Clients\StartMenuInternet");
                 if (internetBrowserListKey == null)
@@ -187,7 +185,7 @@ namespace LaunchSystemScopeTool
                     {
                         var registryValue = internetBrowserListKey.OpenSubKey(key).OpenSubKey("shell").OpenSubKey("open").OpenSubKey("command").GetValue(null);
                         string defaultPath = registryValue.ToString().ToLower(CultureInfo.InvariantCulture).Replace("\"", "");
-                        if (defaultPath.ToString().ToLower().Contains(@"iexplore"))
+                        if (defaultPath.ToLower().Contains(@"iexplore"))
                         {
                             defaultPath = defaultPath.Substring(0, defaultPath.LastIndexOf(@".exe", StringComparison.OrdinalIgnoreCase) + 4);
                             Process launchExplorer = new Process
