@@ -26,8 +26,7 @@ namespace ConvertFIleToByteData
                 {
                     int length = (int)fs.Length;
 
-                    byte[] buff;
-                    buff = new byte[length];
+                    byte[] buff = new byte[length];
 
                     int intCounter = 0;
                     int intTotalBytesRead = 0;

@@ -155,11 +155,10 @@ namespace ConvertFIleToByteData
             byte[] attachedFilesBinaryByte;
 
             string zippedFileWithFullPath = string.Empty;
-            string zipFolderPath = COMPRESSION_DIRECTORY;
 
             if (_attachedFilesDictionary != null && _attachedFilesDictionary.Count > 0)
             {
-                string zipFolder = Path.Combine(HsdUploadFolder, zipFolderPath);
+                string zipFolder = Path.Combine(HsdUploadFolder, COMPRESSION_DIRECTORY);
 
                 if (!Directory.Exists(zipFolder))
                 {
